@@ -35,9 +35,7 @@ namespace DraveNia
                     Console.Error.WriteLine("Patch failed");
                     return false;
                 }
-                // Set even when the row was skipped for a version mismatch, since ExecuteAction
-                // returns true in that case.
-                bPatchedSomething = true;
+                bPatchedSomething |= ValidateAction(action);
             }
             return bPatchedSomething;
         }

@@ -130,6 +130,19 @@ namespace DraveNia.Tests
         }
 
         [Fact]
+        public void RowsForOtherVersionsOnly_ReportPatchFailed()
+        {
+            string install = Register(FirstCode, "3.0.0");
+            Map("Install,4.*.*,New.txt,.");
+
+            var result = Run();
+
+            Assert.Contains("Patch failed", result.Output);
+            Assert.DoesNotContain("Patch applied successfully", result.Output);
+            Assert.Empty(Files(install));
+        }
+
+        [Fact]
         public void Discovery_PatchesEachFolderOnceAndSkipsEntriesWithoutAFullVersion()
         {
             string install = Register(FirstCode, "4.7.2");
