@@ -11,8 +11,8 @@ namespace DraveNia
     public class MinerexRegistry
     {
         /// <summary>
-        /// Each candidate key is probed; entries lacking either value or with a version not
-        /// starting with three integer parts are skipped. Duplicate paths, compared
+        /// Each candidate key is probed; entries lacking either value, with an empty path, or with a
+        /// version not starting with three integer parts are skipped. Duplicate paths, compared
         /// case-insensitively, are kept once, so the same install seen through several views is
         /// patched only once.
         /// </summary>
@@ -28,7 +28,7 @@ namespace DraveNia
                 GetMinerexInstallPath(appKeyData);
 
 
-                if (appKeyData.AppInstallPath != null && appKeyData.AppInstallVersion != null)
+                if (!string.IsNullOrEmpty(appKeyData.AppInstallPath) && appKeyData.AppInstallVersion != null)
                 {
                     string[] versionParts = appKeyData.AppInstallVersion.Split('.');
                     int versionMajor = 0;
@@ -165,13 +165,13 @@ namespace DraveNia
                 string MINEREXInstallVersionRegistryValueName = "DisplayVersion";
                 string fullAppKeyName = appKeyData.AppKeyPath + @"\" + appKeyData.AppKeyName;
 
-                var baseKey = RegistryKey.OpenBaseKey(appKeyData.RegistryHive, appKeyData.RegistryView);
+                using var baseKey = RegistryKey.OpenBaseKey(appKeyData.RegistryHive, appKeyData.RegistryView);
                 if (baseKey == null)
                 {
                     return null;
                 }
 
-                var subKey = baseKey.OpenSubKey(fullAppKeyName);
+                using var subKey = baseKey.OpenSubKey(fullAppKeyName);
                 if (subKey == null)
                 {
                     return null;

@@ -121,6 +121,7 @@ namespace DraveNia.Tests
         [Fact]
         public void NoInstallation_ExitsWithMinusOne()
         {
+            Register(FirstCode, "4.7.2", location: "");
             Map("Install,*.*.*,New.txt,.");
 
             var result = Run();
