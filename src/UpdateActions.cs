@@ -59,7 +59,7 @@ namespace DraveNia
                     string actionString = fields[0];
                     string versionString = fields[1];
                     string resourceFilePath = fields[2];
-                    string appInstallPath = fields[3];
+                    string relativeInstallPath = fields[3];
 
                     UpdateAction updateAction = new UpdateAction();
                     EUpdateAction updateActionEnum;
@@ -72,7 +72,7 @@ namespace DraveNia
                         // Only the file name survives; the target name comes from the resource
                         // path, not the install path field.
                         updateAction.FileName = Path.GetFileName(resourceFilePath);
-                        updateAction.RelativeInstallPath = appInstallPath;
+                        updateAction.RelativeInstallPath = relativeInstallPath;
                         actionData.Add(updateAction);
                     }
                 }
